@@ -388,10 +388,7 @@ namespace AmazingUpdater
         }
       }
 
-      public static string GetVersionJson(
-
-      string exePath)
-
+      public static string GetVersionJson(string exePath)
       {
         return Call("updater", exePath);
       }
