@@ -267,7 +267,7 @@ namespace AmazingUpdater
               eventWaitHandle.Set();
               ShowText("Ожидаем восстановления лаунчера");
               WriteLog(exePath, "Ожидаем восстановления лаунчера");
-              if (!HideWaitLauncher(new int[] { 700, 1500, 3500, 8000, 15000 }))
+              if (!WaitLauncherWindow(new int[] { 700, 1500, 3500, 8000, 15000 }))
               {
                 ShowText("Ошибка восстановления лаунчера");
                 WriteLog(exePath, "Ошибка восстановления лаунчера");
@@ -397,7 +397,7 @@ namespace AmazingUpdater
     /// <summary>
     /// Ожидание появления видимого окна лаунчера, вернёт false, если лаунчер не запущен или его окно так и не появилось
     /// </summary>
-    private bool HideWaitLauncher(int[] milliseconds)
+    private bool WaitLauncherWindow(int[] milliseconds)
     {
       foreach (int ms in milliseconds)
       {
